@@ -162,6 +162,7 @@ namespace RNFILauncher
                         }
                     }
                 }
+                RNFIUpdater?.Close();
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Jalberex\RNFIUpdater"))
                 {
                     if (key != null)
@@ -614,15 +615,17 @@ namespace RNFILauncher
                     }
                     request.Proxy = WebRequest.DefaultWebProxy;
                 }
-                var response = request.GetResponse();
-                Console.WriteLine(((HttpWebResponse)response).StatusDescription);
-                var dataStream = response.GetResponseStream();
-                var reader = new StreamReader(dataStream);
-                var responseFromMdx = reader.ReadToEnd();
-                Console.WriteLine(responseFromMdx);
-                reader.Close();
-                dataStream.Close();
-                response.Close();
+                string responseFromMdx;
+                using (var response = request.GetResponse())
+                {
+                    Console.WriteLine(((HttpWebResponse)response).StatusDescription);
+                    var dataStream = response.GetResponseStream();
+                    var reader = new StreamReader(dataStream);
+                    responseFromMdx = reader.ReadToEnd();
+                    Console.WriteLine(responseFromMdx);
+                    reader.Close();
+                    dataStream.Close();
+                }
                 var token = tokenHandler.ReadJwtToken(responseFromMdx);
                 var data = token.Payload.Claims.ToList()[1].Value;
                 data = scriptSerializer.Deserialize<string>(data);
@@ -662,7 +665,7 @@ namespace RNFILauncher
                     if (objX509Certificate2_file.Verify() && cleansubject.Contains("cn=jalberex sas"))
                     {
                         Log("Certificate Match", "INFO");
-                        retour = 1;
+                        retour = VerifyAuthenticodeSignature(txtExecutablePath);
                     }
                     else
                     {
@@ -701,7 +704,7 @@ namespace RNFILauncher
                         {
 
                             System.Management.Automation.Signature signature = (System.Management.Automation.Signature)psObject.BaseObject;
-                            String cleansubject = signature.SignerCertificate.Subject.ToLower().Replace(".", "");
+                            String cleansubject = signature.SignerCertificate == null ? "" : signature.SignerCertificate.Subject.ToLower().Replace(".", "");
                             Log(String.Format("File Cert Subject: '{0}' ", cleansubject), "INFO");
                             if (signature.Status.Equals(SignatureStatus.Valid) && cleansubject.Contains("cn=jalberex sas"))
                             {
