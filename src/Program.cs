@@ -134,7 +134,7 @@ namespace RNFILauncher
                     if (File.Exists(CurrentDir + "\\updater\\RNFIUpdater.ps1"))
                     {
                         Log("file found in updater, Check File", "INFO");
-                        updatefile = CompareCertificatesUsedForSinging(CurrentDir + "\\updater\\RNFIUpdater.ps1");
+                        updatefile = CompareCertificatesUsedForSigning(CurrentDir + "\\updater\\RNFIUpdater.ps1");
                         Log("CheckFile result x509=" + updatefile.ToString(), "INFO");
                         if (updatefile != 1)
                         {
@@ -343,7 +343,7 @@ namespace RNFILauncher
                 File.Delete(CurrentDir + "updater\\RNFIPatch.ps1");
                 UpdateFile(launcherurlversion.ToString(), CurrentDir  + "updater\\RNFIPatch.ps1");
                 Log("Check Patch File", "INFO");
-                updatefile = CompareCertificatesUsedForSinging(CurrentDir + "updater\\RNFIPatch.ps1");
+                updatefile = CompareCertificatesUsedForSigning(CurrentDir + "updater\\RNFIPatch.ps1");
                 Log("CheckFile result x509=" + updatefile.ToString(), "INFO");
                 if (updatefile != 1)
                 {
@@ -391,7 +391,7 @@ namespace RNFILauncher
                     if (File.Exists(TempDir + "\\rnfitmp.ps1"))
                     {
                         Log("Check PS File", "INFO");
-                        updatefile = CompareCertificatesUsedForSinging(TempDir + "\\rnfitmp.ps1");
+                        updatefile = CompareCertificatesUsedForSigning(TempDir + "\\rnfitmp.ps1");
                         Log("CheckFile result x509=" + updatefile.ToString(), "INFO");
                         if (updatefile != 1)
                         {
@@ -490,7 +490,7 @@ namespace RNFILauncher
                         if (File.Exists(MyAppdata + "\\RNFIUpdater.ps1"))
                         {
                             Log("file found in appdata, Check File", "INFO");
-                            updatefile = CompareCertificatesUsedForSinging(MyAppdata + "\\RNFIUpdater.ps1");
+                            updatefile = CompareCertificatesUsedForSigning(MyAppdata + "\\RNFIUpdater.ps1");
                             Log("CheckFile result x509=" + updatefile.ToString(), "INFO");
                             if (updatefile != 1)
                             {
@@ -649,7 +649,7 @@ namespace RNFILauncher
             return null;
         }
 
-        private static int CompareCertificatesUsedForSinging(string txtExecutablePath)
+        private static int CompareCertificatesUsedForSigning(string txtExecutablePath)
         {
             int retour = 3;
             if (File.Exists(txtExecutablePath))
