@@ -59,7 +59,7 @@ namespace RNFILauncher
             RNFIParaVersion = "";
             SafeNetVersion = "";
             IdxVersion = "";
-            object launchururlps1, psscriptsupported, RNFIPilot, launcherurlversion;
+            object launcherurlps1, psscriptsupported, RNFIPilot, launcherurlpatch;
             int updatefile = 0;
             bool AlreadyRunning = false;
             bool menu = false;
@@ -298,8 +298,8 @@ namespace RNFILauncher
             var jsonmachine = GetJson(DfpUrl + "/rnfi" + DfpParam);
             if (jsonmachine != null)
             {
-                jsonmachine.TryGetValue("LauncherUpdaterPSURL", out launchururlps1);
-                jsonmachine.TryGetValue("LauncherUpdaterPatchUrl", out launcherurlversion);
+                jsonmachine.TryGetValue("LauncherUpdaterPSURL", out launcherurlps1);
+                jsonmachine.TryGetValue("LauncherUpdaterPatchUrl", out launcherurlpatch);
                 jsonmachine.TryGetValue("RNFIUpdaterPSVersion", out psscriptsupported);
                 jsonmachine.TryGetValue("RNFIPilot", out RNFIPilot);
                 if (RNFIPilot != null && (Array.IndexOf(RNFIPilot.ToString().Split(';'), userid) > -1 || Array.IndexOf(RNFIPilot.ToString().Split(';'), BirID) > -1))
@@ -309,21 +309,21 @@ namespace RNFILauncher
                     if (jsonpilot != null)
                     {
                         Log("Use Pilot values", "INFO");
-                        object test1, test2, test3;
-                        jsonpilot.TryGetValue("LauncherUpdaterPatchUrl", out test3);
-                        jsonpilot.TryGetValue("LauncherUpdaterPSURL", out test1);
-                        jsonpilot.TryGetValue("RNFIUpdaterPSVersion", out test2);
-                        if (test2 != null)
+                        object pilotpsurl, pilotpsversions, pilotpatchurl;
+                        jsonpilot.TryGetValue("LauncherUpdaterPatchUrl", out pilotpatchurl);
+                        jsonpilot.TryGetValue("LauncherUpdaterPSURL", out pilotpsurl);
+                        jsonpilot.TryGetValue("RNFIUpdaterPSVersion", out pilotpsversions);
+                        if (pilotpsversions != null)
                         {
-                            psscriptsupported = test2;
+                            psscriptsupported = pilotpsversions;
                         }
-                        if (test1 != null)
+                        if (pilotpsurl != null)
                         {
-                            launchururlps1 = test1;
+                            launcherurlps1 = pilotpsurl;
                         }
-                        if (test3 != null)
+                        if (pilotpatchurl != null)
                         {
-                            launcherurlversion = test3;
+                            launcherurlpatch = pilotpatchurl;
                         }
                     }
                 }
@@ -331,17 +331,17 @@ namespace RNFILauncher
             else
             {
                 //try to get default values
-                launchururlps1 = "https://downloads.launcher.example/masterkit/RNFIUpdater.ps1";
+                launcherurlps1 = "https://downloads.launcher.example/masterkit/RNFIUpdater.ps1";
                 psscriptsupported = "";
-                launcherurlversion = "";
+                launcherurlpatch = "";
             }
 
-            if (launcherurlversion != null && launcherurlversion.ToString() != "")
+            if (launcherurlpatch != null && launcherurlpatch.ToString() != "")
             {
                 Log("Patch Detected", "INFO");
-                Log(String.Format("Patch url: {0}", launcherurlversion), "INFO");
+                Log(String.Format("Patch url: {0}", launcherurlpatch), "INFO");
                 File.Delete(CurrentDir + "updater\\RNFIPatch.ps1");
-                UpdateFile(launcherurlversion.ToString(), CurrentDir  + "updater\\RNFIPatch.ps1");
+                UpdateFile(launcherurlpatch.ToString(), CurrentDir  + "updater\\RNFIPatch.ps1");
                 Log("Check Patch File", "INFO");
                 updatefile = CompareCertificatesUsedForSigning(CurrentDir + "updater\\RNFIPatch.ps1");
                 Log("CheckFile result x509=" + updatefile.ToString(), "INFO");
@@ -371,7 +371,7 @@ namespace RNFILauncher
             }
 
             Log("PS Script version supported list: " + psscriptsupported, "INFO");
-            Log(String.Format("PS url: {0}", launchururlps1), "INFO");
+            Log(String.Format("PS url: {0}", launcherurlps1), "INFO");
             if (psscriptsupported == null || psscriptsupported.ToString() == "")
             {
                 Log("Error getting supported versions", "ERROR");
@@ -384,7 +384,7 @@ namespace RNFILauncher
             {
                 Log("PS Script need to be updated", "INFO");
                 File.Delete(TempDir + "\\rnfitmp.ps1");
-                UpdateFile(launchururlps1.ToString(), TempDir + "\\rnfitmp.ps1");
+                UpdateFile(launcherurlps1.ToString(), TempDir + "\\rnfitmp.ps1");
 
                 try
                 {
