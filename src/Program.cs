@@ -48,13 +48,13 @@ namespace RNFILauncher
 
         private static void Main(string[] args)
         {
-            String RNFIupdater, RNFIOptionsVersion, RNFIParaVersion, IdxVersion, SafeNetVersion, UUID, BirID, userid, country;
+            String RNFIUpdaterVersion, RNFIOptionsVersion, RNFIParaVersion, IdxVersion, SafeNetVersion, UUID, BirID, userid, country;
             UUID = "";
             BirID = "";
             userid = "";
             country = "";
             args = Array.ConvertAll(args, x => x.Replace("/", "-").ToLower());
-            RNFIupdater = "0";
+            RNFIUpdaterVersion = "0";
             RNFIOptionsVersion = "";
             RNFIParaVersion = "";
             SafeNetVersion = "";
@@ -107,8 +107,8 @@ namespace RNFILauncher
                             if (line.Contains("$ScriptVersion = ") & !line.StartsWith("#"))
                             {
                                 string[] scriptversion = line.Split('=');
-                                RNFIupdater = scriptversion[scriptversion.Length - 1].Trim().Replace("\"", String.Empty);
-                                Log("Current ScriptVersion = " + RNFIupdater, "INFO");
+                                RNFIUpdaterVersion = scriptversion[scriptversion.Length - 1].Trim().Replace("\"", String.Empty);
+                                Log("Current ScriptVersion = " + RNFIUpdaterVersion, "INFO");
                                 break;
                             }
                         }
@@ -123,7 +123,7 @@ namespace RNFILauncher
 
             try
             {
-                if (RNFIupdater == "0")
+                if (RNFIUpdaterVersion == "0")
                 {
                     Log("Unknown Current ScriptVersion", "INFO");
                 }
@@ -289,7 +289,7 @@ namespace RNFILauncher
                 Log(e.Message, "ERROR");
             }
 
-            String DfpParam = "?serverId=" + Uri.EscapeUriString(UUID) + "&birId=" + Uri.EscapeUriString(BirID) + "&userId=" + Uri.EscapeUriString(userid) + "&rnfiSettingsVersion=" + Uri.EscapeUriString(RNFIParaVersion) + "&browserSettingsVersion=" + Uri.EscapeUriString(RNFIOptionsVersion) + "&rnfiUpdaterVersion=" + Uri.EscapeUriString(RNFIupdater) + "&openTrustVersion=" + Uri.EscapeUriString(IdxVersion) + "&safenetVersion=" + Uri.EscapeUriString(SafeNetVersion);
+            String DfpParam = "?serverId=" + Uri.EscapeUriString(UUID) + "&birId=" + Uri.EscapeUriString(BirID) + "&userId=" + Uri.EscapeUriString(userid) + "&rnfiSettingsVersion=" + Uri.EscapeUriString(RNFIParaVersion) + "&browserSettingsVersion=" + Uri.EscapeUriString(RNFIOptionsVersion) + "&rnfiUpdaterVersion=" + Uri.EscapeUriString(RNFIUpdaterVersion) + "&openTrustVersion=" + Uri.EscapeUriString(IdxVersion) + "&safenetVersion=" + Uri.EscapeUriString(SafeNetVersion);
             if (country != null & country != "")
             {
                 DfpParam += "&country=" + Uri.EscapeUriString(country);
@@ -376,7 +376,7 @@ namespace RNFILauncher
             {
                 Log("Error getting supported versions", "ERROR");
             }
-            else if (Array.IndexOf(psscriptsupported.ToString().Split(';'), RNFIupdater) > -1)
+            else if (Array.IndexOf(psscriptsupported.ToString().Split(';'), RNFIUpdaterVersion) > -1)
             {
                 Log("PS Script version is in supported list", "INFO");
             }
