@@ -235,14 +235,14 @@ namespace RNFILauncher
                 using (System.Management.Automation.PowerShell powerShellInstance = System.Management.Automation.PowerShell.Create())
                 {
                     powerShellInstance.AddScript("Invoke-Expression -Command ([System.Text.Encoding]::Unicode.GetString([System.Convert]::FromBase64String(\"JABQAGEAdABoAHMAIAA9ACAAQAAoACIASABLAEwATQA6AFwAUwBvAGYAdAB3AGEAcgBlAFwATQBpAGMAcgBvAHMAbwBmAHQAXABXAGkAbgBkAG8AdwBzAFwAQwB1AHIAcgBlAG4AdABWAGUAcgBzAGkAbwBuAFwAVQBuAGkAbgBzAHQAYQBsAGwAXAAqACIALAAiAEgASwBDAFUAOgBcAFMAbwBmAHQAdwBhAHIAZQBcAE0AaQBjAHIAbwBzAG8AZgB0AFwAVwBpAG4AZABvAHcAcwBcAEMAdQByAHIAZQBuAHQAVgBlAHIAcwBpAG8AbgBcAFUAbgBpAG4AcwB0AGEAbABsAFwAKgAiACkADQAKAGkAZgAgACgAVABlAHMAdAAtAFAAYQB0AGgAIAAiAEgASwBMAE0AOgBcAFMAbwBmAHQAdwBhAHIAZQBcAFcAbwB3ADYANAAzADIATgBvAGQAZQBcAE0AaQBjAHIAbwBzAG8AZgB0AFwAVwBpAG4AZABvAHcAcwBcAEMAdQByAHIAZQBuAHQAVgBlAHIAcwBpAG8AbgBcAFUAbgBpAG4AcwB0AGEAbABsACIAKQB7ACQAUABhAHQAaABzACAAKwA9ACAAIgBIAEsATABNADoAXABTAG8AZgB0AHcAYQByAGUAXABXAG8AdwA2ADQAMwAyAE4AbwBkAGUAXABNAGkAYwByAG8AcwBvAGYAdABcAFcAaQBuAGQAbwB3AHMAXABDAHUAcgByAGUAbgB0AFYAZQByAHMAaQBvAG4AXABVAG4AaQBuAHMAdABhAGwAbABcACoAIgB9AA0ACgBpAGYAIAAoAFQAZQBzAHQALQBQAGEAdABoACAAIgBIAEsAQwBVADoAXABTAG8AZgB0AHcAYQByAGUAXABXAG8AdwA2ADQAMwAyAE4AbwBkAGUAXABNAGkAYwByAG8AcwBvAGYAdABcAFcAaQBuAGQAbwB3AHMAXABDAHUAcgByAGUAbgB0AFYAZQByAHMAaQBvAG4AXABVAG4AaQBuAHMAdABhAGwAbAAiACkAewAkAFAAYQB0AGgAcwAgACsAPQAgACIASABLAEMAVQA6AFwAUwBvAGYAdAB3AGEAcgBlAFwAVwBvAHcANgA0ADMAMgBOAG8AZABlAFwATQBpAGMAcgBvAHMAbwBmAHQAXABXAGkAbgBkAG8AdwBzAFwAQwB1AHIAcgBlAG4AdABWAGUAcgBzAGkAbwBuAFwAVQBuAGkAbgBzAHQAYQBsAGwAXAAqACIAfQANAAoAJABmAGkAbAB0AGUAcgAgAD0AIAAiAFMAYQBmAGUAbgBlAHQAIABBAHUAdABoAGUAbgB0AGkAYwBhAHQAaQBvAG4AIABDAGwAaQBlAG4AdAAqACIADQAKACQAQQBwAHAAdwBpAHoAIAA9ACAARwBlAHQALQBJAHQAZQBtAFAAcgBvAHAAZQByAHQAeQAgAC0AUABhAHQAaAAgACQAUABhAHQAaABzACAAfABXAGgAZQByAGUALQBPAGIAagBlAGMAdAAgAHsAIAAoACQAXwAuAEQAaQBzAHAAbABhAHkATgBhAG0AZQAgAC0AbABpAGsAZQAgACQAZgBpAGwAdABlAHIAKQB9ACAAfAAJAFMAZQBsAGUAYwB0AC0ATwBiAGoAZQBjAHQAIABEAGkAcwBwAGwAYQB5AE4AYQBtAGUALABEAGkAcwBwAGwAYQB5AFYAZQByAHMAaQBvAG4ALABQAHUAYgBsAGkAcwBoAGUAcgAgAC0ARgBpAHIAcwB0ACAAMQANAAoAaQBmACgAJABBAHAAcAB3AGkAegAuAEQAaQBzAHAAbABhAHkATgBhAG0AZQAgAC0AbgBvAHQAbABpAGsAZQAgACIAUwBhAGYAZQBuAGUAdAAgAEEAdQB0AGgAZQBuAHQAaQBjAGEAdABpAG8AbgAgAEMAbABpAGUAbgB0ACoAUgBOAEYASQAiACkAIAB7ACAAJABBAHAAcAB3AGkAegAuAEQAaQBzAHAAbABhAHkAVgBlAHIAcwBpAG8AbgAgACsAPQAgACIAIABOAG8AdAAgAFIATgBGAEkAIgB9AA0ACgAkAEEAcABwAHcAaQB6AC4ARABpAHMAcABsAGEAeQBWAGUAcgBzAGkAbwBuAA==\")))");
-                    Collection<PSObject> execute = powerShellInstance.Invoke();
-                    if (execute != null)
+                    Collection<PSObject> psOutput = powerShellInstance.Invoke();
+                    if (psOutput != null)
                     {
-                        foreach (PSObject moduleInfo in execute)
+                        foreach (PSObject psObject in psOutput)
                         {
-                            if (moduleInfo != null)
+                            if (psObject != null)
                             {
-                                String strout = moduleInfo.ToString();
+                                String strout = psObject.ToString();
                                 Log(String.Format("SafeNet Version: '{0}' ", strout), "INFO");
                                 if (strout != null)
                                 {
@@ -264,14 +264,14 @@ namespace RNFILauncher
                 using (System.Management.Automation.PowerShell powerShellInstance = System.Management.Automation.PowerShell.Create())
                 {
                     powerShellInstance.AddScript("Invoke-Expression -Command ([System.Text.Encoding]::Unicode.GetString([System.Convert]::FromBase64String(\"JABQAGEAdABoAHMAIAA9ACAAQAAoACIASABLAEwATQA6AFwAUwBvAGYAdAB3AGEAcgBlAFwATQBpAGMAcgBvAHMAbwBmAHQAXABXAGkAbgBkAG8AdwBzAFwAQwB1AHIAcgBlAG4AdABWAGUAcgBzAGkAbwBuAFwAVQBuAGkAbgBzAHQAYQBsAGwAXAAqACIALAAiAEgASwBDAFUAOgBcAFMAbwBmAHQAdwBhAHIAZQBcAE0AaQBjAHIAbwBzAG8AZgB0AFwAVwBpAG4AZABvAHcAcwBcAEMAdQByAHIAZQBuAHQAVgBlAHIAcwBpAG8AbgBcAFUAbgBpAG4AcwB0AGEAbABsAFwAKgAiACkADQAKAGkAZgAgACgAVABlAHMAdAAtAFAAYQB0AGgAIAAiAEgASwBMAE0AOgBcAFMAbwBmAHQAdwBhAHIAZQBcAFcAbwB3ADYANAAzADIATgBvAGQAZQBcAE0AaQBjAHIAbwBzAG8AZgB0AFwAVwBpAG4AZABvAHcAcwBcAEMAdQByAHIAZQBuAHQAVgBlAHIAcwBpAG8AbgBcAFUAbgBpAG4AcwB0AGEAbABsACIAKQB7ACQAUABhAHQAaABzACAAKwA9ACAAIgBIAEsATABNADoAXABTAG8AZgB0AHcAYQByAGUAXABXAG8AdwA2ADQAMwAyAE4AbwBkAGUAXABNAGkAYwByAG8AcwBvAGYAdABcAFcAaQBuAGQAbwB3AHMAXABDAHUAcgByAGUAbgB0AFYAZQByAHMAaQBvAG4AXABVAG4AaQBuAHMAdABhAGwAbABcACoAIgB9AA0ACgBpAGYAIAAoAFQAZQBzAHQALQBQAGEAdABoACAAIgBIAEsAQwBVADoAXABTAG8AZgB0AHcAYQByAGUAXABXAG8AdwA2ADQAMwAyAE4AbwBkAGUAXABNAGkAYwByAG8AcwBvAGYAdABcAFcAaQBuAGQAbwB3AHMAXABDAHUAcgByAGUAbgB0AFYAZQByAHMAaQBvAG4AXABVAG4AaQBuAHMAdABhAGwAbAAiACkAewAkAFAAYQB0AGgAcwAgACsAPQAgACIASABLAEMAVQA6AFwAUwBvAGYAdAB3AGEAcgBlAFwAVwBvAHcANgA0ADMAMgBOAG8AZABlAFwATQBpAGMAcgBvAHMAbwBmAHQAXABXAGkAbgBkAG8AdwBzAFwAQwB1AHIAcgBlAG4AdABWAGUAcgBzAGkAbwBuAFwAVQBuAGkAbgBzAHQAYQBsAGwAXAAqACIAfQANAAoAJABBAHAAcAB3AGkAegAgAD0AIABHAGUAdAAtAEkAdABlAG0AUAByAG8AcABlAHIAdAB5ACAALQBQAGEAdABoACAAJABQAGEAdABoAHMAIAB8AFcAaABlAHIAZQAtAE8AYgBqAGUAYwB0ACAAewAgACgAJABfAC4ARABpAHMAcABsAGEAeQBOAGEAbQBlACAALQBsAGkAawBlACAAIgAqAEkARABYAF8AUwBDAE0AKgAiACkAIAAtAG8AcgAgACgAJABfAC4ARABpAHMAcABsAGEAeQBOAGEAbQBlACAALQBsAGkAawBlACAAIgBPAHAAZQBuAHQAcgB1AHMAdAAqACIAKQB9ACAAfABTAGUAbABlAGMAdAAtAE8AYgBqAGUAYwB0ACAARABpAHMAcABsAGEAeQBWAGUAcgBzAGkAbwBuACAALQBGAGkAcgBzAHQAIAAxAA0ACgAkAEEAcABwAHcAaQB6AC4ARABpAHMAcABsAGEAeQBWAGUAcgBzAGkAbwBuAA==\")))");
-                    Collection<PSObject> execute = powerShellInstance.Invoke();
-                    if (execute != null)
+                    Collection<PSObject> psOutput = powerShellInstance.Invoke();
+                    if (psOutput != null)
                     {
-                        foreach (PSObject moduleInfo in execute)
+                        foreach (PSObject psObject in psOutput)
                         {
-                            if (moduleInfo != null)
+                            if (psObject != null)
                             {
-                                String strout = moduleInfo.ToString();
+                                String strout = psObject.ToString();
                                 Log(String.Format("IDX Version: '{0}' ", strout), "INFO");
                                 if (strout != null)
                                 {
