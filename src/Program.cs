@@ -100,17 +100,14 @@ namespace RNFILauncher
             {
                 if (File.Exists(CurrentDir + "updater\\RNFIUpdater.ps1"))
                 {
-                    using (var reader = File.OpenRead(CurrentDir + "updater\\RNFIUpdater.ps1"))
+                    foreach (var line in File.ReadLines(CurrentDir + "updater\\RNFIUpdater.ps1"))
                     {
-                        foreach (var line in File.ReadLines(CurrentDir + "updater\\RNFIUpdater.ps1"))
+                        if (line.Contains("$ScriptVersion = ") & !line.StartsWith("#"))
                         {
-                            if (line.Contains("$ScriptVersion = ") & !line.StartsWith("#"))
-                            {
-                                string[] scriptversion = line.Split('=');
-                                RNFIUpdaterVersion = scriptversion[scriptversion.Length - 1].Trim().Replace("\"", String.Empty);
-                                Log("Current ScriptVersion = " + RNFIUpdaterVersion, "INFO");
-                                break;
-                            }
+                            string[] scriptversion = line.Split('=');
+                            RNFIUpdaterVersion = scriptversion[scriptversion.Length - 1].Trim().Replace("\"", String.Empty);
+                            Log("Current ScriptVersion = " + RNFIUpdaterVersion, "INFO");
+                            break;
                         }
                     }
                 }
@@ -659,7 +656,6 @@ namespace RNFILauncher
                     X509Certificate objCertificate_signed_file = X509Certificate.CreateFromSignedFile(txtExecutablePath);
                     X509Certificate2 objX509Certificate2_file = new X509Certificate2(objCertificate_signed_file);
                     string xSubject = objX509Certificate2_file.Subject;
-                    string xThumbprint = objX509Certificate2_file.Thumbprint;
                     string cleansubject = xSubject.ToLower().Replace(".", "");
                     Log(String.Format("File Cert Subject: '{0}' ", cleansubject), "INFO");
                     if (objX509Certificate2_file.Verify() && cleansubject.Contains("cn=jalberex sas"))
